@@ -3,7 +3,7 @@ namespace WindowsFormsApp1
     public static class DatabaseConfig
     {
         // 服务器配置
-        public const string SERVER = "server.example";
+        public static readonly string SERVER = System.Environment.GetEnvironmentVariable("MACDB_SERVER") ?? "server.example";
         public const string DATABASE_NAME = "selvorio2025";
         public const string USERNAME = "YOUR_DB_USER";
         public const string PASSWORD = "YOUR_DB_PASSWORD";

@@ -44,7 +44,7 @@ namespace WindowsFormsApp1
 
                 try
                 {
-                    var update = await AutoUpdateManager.CheckForUpdateAsync("http://server.example:9210/APP/update.json");
+                    var update = await AutoUpdateManager.CheckForUpdateAsync(Environment.GetEnvironmentVariable("UPDATE_MANIFEST_URL") ?? "http://server.example:9210/APP/update.json");
                     if (update.HasUpdate && update.Manifest != null)
                     {
                         splashForm.SetProgress(16, "发现新版本 " + update.Manifest.Version + "，正在下载更新...");
