@@ -17,12 +17,14 @@ namespace WindowsFormsApp1.Tests
 
         private static string DateTab(DateTime start, DateTime end)
         {
-            using (DataAnalysisForm form = new DataAnalysisForm(Db.ConnectionString, start, end))
+            DataAnalysisForm form = null;
+            Ui.Do(() => form = new DataAnalysisForm(Db.ConnectionString, start, end));
+            using (form)
                 return Tab(form, 2);
         }
 
         [Fact]
-        public void PiesCountTheRecordsOfTheChosenDaysByEachField()
+        public void PiesCountTheRecordsOfTheChosenDaysByEachField() => Ui.Run(() =>
         {
             Db.Reset(
                 new[] { "01", "2026/03/01 09:00:00", "张三", "A", "1", "G1" },
@@ -43,10 +45,10 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal("1 (2),2 (1)", Tab(form, 3));
             Assert.Equal("G1 (3)", Tab(form, 4));
             main.Close();
-        }
+        });
 
         [Fact]
-        public void DatesAreGroupedByMonthOrYearAsTheRangeSpansAndAnEmptyRangeShowsNoData()
+        public void DatesAreGroupedByMonthOrYearAsTheRangeSpansAndAnEmptyRangeShowsNoData() => Ui.Run(() =>
         {
             Db.Reset(
                 new[] { "01", "2026/03/01 09:00:00", "张三", "A", "1", "G1" },
@@ -56,6 +58,6 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal("2026-03 (1),2026-05 (1)", DateTab(new DateTime(2026, 3, 1), new DateTime(2026, 5, 31)));
             Assert.Equal("2025 (1),2026 (2)", DateTab(new DateTime(2025, 1, 1), new DateTime(2026, 12, 31)));
             Assert.Equal("无数据", DateTab(new DateTime(2020, 1, 1), new DateTime(2020, 1, 2)));
-        }
+        });
     }
 }

@@ -11,7 +11,7 @@ namespace WindowsFormsApp1.Tests
     public class MainWindowTests
     {
         [Fact]
-        public void StartupAddsMissingColumnShowsCountAndCompletes()
+        public void StartupAddsMissingColumnShowsCountAndCompletes() => Ui.Run(() =>
         {
             Db.Reset(new[] { "11:00:00:00:00:01", "2026/01/05 10:00:00", "张三", "P", "1", "G" });
             Db.Exec("ALTER TABLE MACDB DROP COLUMN 蓝牙名称");
@@ -25,10 +25,10 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal("记录总数：1", Ui.Find<Label>(form, "记录总数").Text);
             Assert.True(lastPercent >= 90);
             form.Close();
-        }
+        });
 
         [Fact]
-        public void SplashCompletesNoSoonerThanItsLeastTime()
+        public void SplashCompletesNoSoonerThanItsLeastTime() => Ui.Run(() =>
         {
             SplashForm splash = Ui.Show(new SplashForm(800));
             Stopwatch watch = Stopwatch.StartNew();
@@ -47,15 +47,15 @@ namespace WindowsFormsApp1.Tests
             splash.Complete();
             Assert.True(completed);
             splash.Close();
-        }
+        });
 
         [Fact]
-        public void SaveStoresTheProjectWithTheMacAndShowsItsQrCode()
+        public void SaveStoresTheProjectWithTheMacAndShowsItsQrCode() => Ui.Run(() =>
         {
             Db.Reset();
             Form1 form = Ui.StartMainWindow();
             Ui.Answer("项目设置", d => { Ui.Type(d, "产品A", "程序A", "1.2", "李四"); Ui.Click(d, "确定"); });
-            form.ShowInitialProjectDialogIfNeeded();
+            Ui.Do(form.ShowInitialProjectDialogIfNeeded);
 
             Ui.Type(form, " AA:BB:CC:00:00:01 ", "BT-1", "log line");
             Ui.Click(form, "保存");
@@ -71,14 +71,13 @@ namespace WindowsFormsApp1.Tests
 
             // With a product set, the dialog does not come up again.
             var shown = Ui.Reply("项目设置", DialogResult.Cancel);
-            form.ShowInitialProjectDialogIfNeeded();
-            Ui.Pump(200);
+            Ui.Do(form.ShowInitialProjectDialogIfNeeded);
             Assert.Empty(shown);
             form.Close();
-        }
+        });
 
         [Fact]
-        public void SaveRefusesAnEmptyMacAndOverwritesOrKeepsADuplicateAsAnswered()
+        public void SaveRefusesAnEmptyMacAndOverwritesOrKeepsADuplicateAsAnswered() => Ui.Run(() =>
         {
             Db.Reset(new[] { "AA:BB:CC:00:00:02", "2026/01/05 10:00:00", "张三", "P", "1", "G" });
             Form1 form = Ui.StartMainWindow();
@@ -100,6 +99,6 @@ namespace WindowsFormsApp1.Tests
             Ui.WaitFor(() => overwritten.Count == 1 && Ui.All<TextBox>(form).First().Text == "");
             Assert.Equal(1L, Db.Count("MAC = 'AA:BB:CC:00:00:02' AND 蓝牙名称 = 'new' AND 录入人员 = ''"));
             form.Close();
-        }
+        });
     }
 }
