@@ -28,6 +28,25 @@ namespace WindowsFormsApp1.Tests
         });
 
         [Fact]
+        public void StartupThatFailsShowsTheErrorAndStillCompletes() => Ui.Run(() =>
+        {
+            // A view cannot take the missing columns, so preparing the table fails.
+            Db.Reset();
+            Db.Exec("DROP TABLE MACDB");
+            Db.Exec("CREATE VIEW MACDB AS SELECT 'x' AS MAC");
+            try
+            {
+                Form1 form = Ui.StartMainWindow();
+                Assert.Contains("数据库连接失败：", Ui.TextOf(form));
+                form.Close();
+            }
+            finally
+            {
+                Db.Exec("DROP VIEW MACDB");
+            }
+        });
+
+        [Fact]
         public void SplashCompletesNoSoonerThanItsLeastTime() => Ui.Run(() =>
         {
             SplashForm splash = Ui.Show(new SplashForm(800));
