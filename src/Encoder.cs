@@ -9,8 +9,12 @@ public static class Encoder
 {
     public static Bitmap code(string msg, int version, int pixel, string icon_path, int icon_size, int icon_border, bool white_edge)
     {
-        QRCodeGenerator qR = new QRCodeGenerator();
-        QRCode qr = new QRCode(qR.CreateQrCode(msg, QRCodeGenerator.ECCLevel.M, true, true, QRCodeGenerator.EciMode.Utf8, version));
-        return qr.GetGraphic(pixel, Color.Black, Color.White, null, 0, icon_border, white_edge);
+        using (QRCodeGenerator qR = new QRCodeGenerator())
+        using (QRCodeData data = qR.CreateQrCode(msg, QRCodeGenerator.ECCLevel.M, true, true, QRCodeGenerator.EciMode.Utf8, version))
+        using (QRCode qr = new QRCode(data))
+        using (Bitmap icon = string.IsNullOrEmpty(icon_path) ? null : new Bitmap(icon_path))
+        {
+            return qr.GetGraphic(pixel, Color.Black, Color.White, icon, icon_size, icon_border, white_edge);
+        }
     }
 }

@@ -333,8 +333,10 @@ namespace WindowsFormsApp1
                     await Task.Run(() => adapter.Fill(dataTable));
                     
                     // 进度条动画停止
-                    progressTimer.Stop();
-                    progressTimer.Dispose();
+                    // A query and a search may run together; the first to finish has already
+                    // stopped the shared timer and set it to null.
+                    progressTimer?.Stop();
+                    progressTimer?.Dispose();
                     progressTimer = null;
                     progressBar.Value = 100;
                     
@@ -507,15 +509,18 @@ namespace WindowsFormsApp1
             // Enter in the password box triggers OK through AcceptButton.
             passwordForm.AcceptButton = okButton;
 
-            if (passwordForm.ShowDialog() == DialogResult.OK)
+            using (passwordForm)
             {
-                if (passwordBox.Text == ADMIN_PASSWORD)
-                    return true;
-                
-                MessageBox.Show("密码错误，无法执行操作！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                if (passwordForm.ShowDialog() == DialogResult.OK)
+                {
+                    if (passwordBox.Text == ADMIN_PASSWORD)
+                        return true;
+                    
+                    MessageBox.Show("密码错误，无法执行操作！", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return false;
+                }
                 return false;
             }
-            return false;
         }
 
         private void ShowAddDataForm()
@@ -945,8 +950,10 @@ namespace WindowsFormsApp1
                     await Task.Run(() => adapter.Fill(dataTable));
                     
                     // 进度条动画停止
-                    progressTimer.Stop();
-                    progressTimer.Dispose();
+                    // A query and a search may run together; the first to finish has already
+                    // stopped the shared timer and set it to null.
+                    progressTimer?.Stop();
+                    progressTimer?.Dispose();
                     progressTimer = null;
                     progressBar.Value = 100;
                     
@@ -1139,8 +1146,10 @@ namespace WindowsFormsApp1
             // 删除按钮点击事件
             deleteButton.Click += async (sender, e) =>
             {
-                string operatorName = operatorTextBox.Text.Trim();
-                int count = previewGridView.Rows.Count;
+                // The previewed operator and count, not the text box that may have been edited
+                // since, nor the preview's row count that stops at 1000.
+                string operatorName = (string)previewGridView.Tag;
+                int count = (int)countLabel.Tag;
                 
                 if (MessageBox.Show($"确定要删除所有由 {operatorName} 录入的 {count} 条MAC地址记录吗？\n此操作不可恢复！", 
                     "确认批量删除", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
@@ -1186,6 +1195,8 @@ namespace WindowsFormsApp1
                     
                     // 设置数据源
                     previewGrid.DataSource = dataTable;
+                    previewGrid.Tag = operatorName;
+                    countLabel.Tag = totalCount;
                     
                     // 显示将要删除的记录数
                     if (totalCount > 0)

@@ -206,13 +206,16 @@ namespace WindowsFormsApp1
             });
             projectForm.AcceptButton = okButton;
 
-            if (projectForm.ShowDialog() == DialogResult.OK)
+            using (projectForm)
             {
-                productName = productTextBox.Text.Trim();
-                programName = programTextBox.Text.Trim();
-                versionNumber = versionTextBox.Text.Trim();
-                operatorName = operatorTextBox.Text.Trim();
-                UpdateProjectLabel();
+                if (projectForm.ShowDialog() == DialogResult.OK)
+                {
+                    productName = productTextBox.Text.Trim();
+                    programName = programTextBox.Text.Trim();
+                    versionNumber = versionTextBox.Text.Trim();
+                    operatorName = operatorTextBox.Text.Trim();
+                    UpdateProjectLabel();
+                }
             }
         }
 

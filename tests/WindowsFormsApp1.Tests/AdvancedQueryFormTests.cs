@@ -66,6 +66,13 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal("B2,E5,A1", Macs(form));
             Assert.Equal("MAC数据高级查询 (总 3 条记录)", form.Text);
             Assert.Contains("查询完成，共 3 条记录", Ui.TextOf(form));
+
+            // A search started while a query runs: both finish, and neither shows a failure (its
+            // message box would stay open until the wait times out).
+            Ui.Click(form, "查询");
+            Search(form, "录入人员", "张");
+            Ui.WaitFor(() => Ui.All<Button>(form).Count(b => (b.Text == "查询" || b.Text == "搜索") && b.Enabled) == 2);
+            Assert.DoesNotContain("失败", Ui.TextOf(form));
         });
 
         [Fact]
@@ -168,7 +175,8 @@ namespace WindowsFormsApp1.Tests
             Form form = Open();
             Password(AdminPassword);
             Ui.Answer("批量删除MAC地址", d => { Ui.Type(d, "李四"); Ui.Click(d, "预览"); });
-            var preview = Ui.Answer("批量删除MAC地址", d => Ui.Click(d, "删除"), d => Ui.All<Button>(d).Any(b => b.Text == "删除" && b.Enabled));
+            // The name is edited after the preview: the previewed records are the ones deleted.
+            var preview = Ui.Answer("批量删除MAC地址", d => { Ui.Type(d, "张三"); Ui.Click(d, "删除"); }, d => Ui.All<Button>(d).Any(b => b.Text == "删除" && b.Enabled));
             var confirm = Ui.Reply("确认批量删除", DialogResult.Yes);
             var done = Ui.Reply("成功", DialogResult.OK);
             Ui.Click(form, "批量删除");
@@ -177,6 +185,7 @@ namespace WindowsFormsApp1.Tests
             Assert.Contains("将删除 2 条记录", preview[0]);
             Assert.Contains("李四 录入的 2 条", confirm[0]);
             Assert.Equal(0L, Db.Count("录入人员 = '李四'"));
+            Assert.Equal(2L, Db.Count("录入人员 = '张三'"));
             Assert.Equal(3L, Db.Count());
         });
 

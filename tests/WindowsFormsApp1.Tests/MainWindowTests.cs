@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -87,6 +89,17 @@ namespace WindowsFormsApp1.Tests
             Assert.Equal("记录总数：1", Ui.Find<Label>(form, "记录总数").Text);
             PictureBox qr = Ui.Find<PictureBox>(form, "");
             Assert.True(qr.Image.Width == qr.Image.Height && qr.Image.Width > 100);
+
+            // A logo given by its path is drawn in the middle of the code.
+            string icon = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            using (Bitmap red = new Bitmap(8, 8))
+            {
+                using (Graphics g = Graphics.FromImage(red))
+                    g.Clear(Color.Red);
+                red.Save(icon);
+            }
+            using (Bitmap code = global::Encoder.code("AA", -1, 10, icon, 20, 0, true))
+                Assert.Equal(Color.Red.ToArgb(), code.GetPixel(code.Width / 2, code.Height / 2).ToArgb());
 
             // With a product set, the dialog does not come up again.
             var shown = Ui.Reply("项目设置", DialogResult.Cancel);
