@@ -11,13 +11,13 @@ namespace WindowsFormsApp1
     {
         private Chart pieChart;
         private TabControl tabControl;
-        private string sqliteConnStr;
+        private string mysqlConnectionString;
         private DateTime startDate;
         private DateTime endDate;
 
         public DataAnalysisForm(string mysqlConnStr, DateTime startDate, DateTime endDate)
         {
-            sqliteConnStr = mysqlConnStr;
+            mysqlConnectionString = mysqlConnStr;
             this.startDate = startDate;
             this.endDate = endDate;
             this.Text = "数据分析";
@@ -141,7 +141,7 @@ namespace WindowsFormsApp1
                 int total = 0;
                 var tempPoints = new List<Tuple<string, int>>();
                 
-                using (var conn = new MySqlConnection(sqliteConnStr))
+                using (var conn = new MySqlConnection(mysqlConnectionString))
                 {
                     conn.Open();
                     string sql = $@"SELECT 
@@ -185,7 +185,7 @@ namespace WindowsFormsApp1
                     
                     int index = series.Points.AddXY(category, count);
                     series.Points[index].LegendText = $"{category} ({count})";
-                    series.Points[index].Color = GetRandomColor(index);
+                    series.Points[index].Color = GetPaletteColor(index);
                 }
 
                 // 设置图表标题
@@ -251,7 +251,7 @@ namespace WindowsFormsApp1
                     periodText = "按日";
                 }
 
-                using (var conn = new MySqlConnection(sqliteConnStr))
+                using (var conn = new MySqlConnection(mysqlConnectionString))
                 {
                     conn.Open();
                     string sql = $@"SELECT 
@@ -291,7 +291,7 @@ namespace WindowsFormsApp1
                     int count = item.Item2;
                     int index = series.Points.AddXY(dateCategory, count);
                     series.Points[index].LegendText = $"{dateCategory} ({count})";
-                    series.Points[index].Color = GetRandomColor(index);
+                    series.Points[index].Color = GetPaletteColor(index);
                 }
 
                 // 设置图表标题
@@ -313,7 +313,7 @@ namespace WindowsFormsApp1
             }
         }
 
-        private Color GetRandomColor(int index)
+        private Color GetPaletteColor(int index)
         {
             // 预定义一组美观的颜色
             Color[] colors = new Color[]
