@@ -9,8 +9,8 @@ public static class Encoder
 {
     public static Bitmap code(string msg, int version, int pixel, string icon_path, int icon_size, int icon_border, bool white_edge)
     {
-        using (QRCodeGenerator qR = new QRCodeGenerator())
-        using (QRCodeData data = qR.CreateQrCode(msg, QRCodeGenerator.ECCLevel.M, true, true, QRCodeGenerator.EciMode.Utf8, version))
+        using (QRCodeGenerator generator = new QRCodeGenerator())
+        using (QRCodeData data = generator.CreateQrCode(msg, QRCodeGenerator.ECCLevel.M, true, true, QRCodeGenerator.EciMode.Utf8, version))
         using (QRCode qr = new QRCode(data))
         using (Bitmap icon = string.IsNullOrEmpty(icon_path) ? null : new Bitmap(icon_path))
         {
