@@ -19,7 +19,7 @@ namespace WindowsFormsApp1
         private Button addBtn;
         private Button editBtn;
         private Button deleteBtn;
-        private TextBox searchMacBox;
+        private TextBox searchKeywordBox;
         private Button searchBtn;
         private string mysqlConnectionString;
         private const string ADMIN_PASSWORD = "CHANGE_ME_ADMIN_PASSWORD";
@@ -74,10 +74,10 @@ namespace WindowsFormsApp1
             searchFieldComboBox.SelectedIndex = 0; // 默认选择MAC地址
             
             // 搜索关键词输入框
-            searchMacBox = new TextBox();
-            searchMacBox.Location = new Point(210, 45);
-            searchMacBox.Size = new System.Drawing.Size(210, 20);
-            searchMacBox.KeyDown += SearchMacBox_KeyDown;
+            searchKeywordBox = new TextBox();
+            searchKeywordBox.Location = new Point(210, 45);
+            searchKeywordBox.Size = new System.Drawing.Size(210, 20);
+            searchKeywordBox.KeyDown += SearchKeywordBox_KeyDown;
             
             // 搜索按钮
             searchBtn = new Button();
@@ -152,7 +152,7 @@ namespace WindowsFormsApp1
 
             controlPanel.Controls.AddRange(new Control[] {
                 startLabel, startDate, endLabel, endDate,
-                searchFieldLabel, searchFieldComboBox, searchMacBox, searchBtn,
+                searchFieldLabel, searchFieldComboBox, searchKeywordBox, searchBtn,
                 queryBtn, exportBtn, addBtn, editBtn, deleteBtn, batchDeleteBtn
             });
             
@@ -843,7 +843,7 @@ namespace WindowsFormsApp1
 
         private async void SearchBtn_Click(object sender, EventArgs e)
         {
-            if (string.IsNullOrWhiteSpace(searchMacBox.Text))
+            if (string.IsNullOrWhiteSpace(searchKeywordBox.Text))
             {
                 MessageBox.Show("请输入搜索关键字！", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -860,7 +860,7 @@ namespace WindowsFormsApp1
             statusLabel.Text = "正在搜索数据...";
             
             // 调用通用搜索方法
-            await SearchByField(fieldName, searchMacBox.Text.Trim());
+            await SearchByField(fieldName, searchKeywordBox.Text.Trim());
             
             // 恢复按钮状态
             searchBtn.Enabled = true;
@@ -999,7 +999,7 @@ namespace WindowsFormsApp1
             await SearchByField("MAC地址", macKeyword);
         }
 
-        private void SearchMacBox_KeyDown(object sender, KeyEventArgs e)
+        private void SearchKeywordBox_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Enter)
             {
